@@ -65,6 +65,7 @@ public class SetupTests {
 
     [Fact]
     public void VerifyOnlyAcceptsThePublishedInstaller() {
+        // The installer is told to fail, so a run that started it would not give 0.
         Assert.Equal(0, Run(Serve(Installer), "/verify-only", installerExit: "3"));
     }
 
