@@ -126,8 +126,8 @@ internal sealed class WindowsOnlineSetup : Form {
     private async Task Download(Uri url, string file, long size) {
         // Redirects are disabled, so only the exact packed URL is fetched.
         using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token))
-        using (HttpClientHandler redirects = new HttpClientHandler { AllowAutoRedirect = false })
-        using (HttpClient http = new HttpClient(redirects) { Timeout = Timeout.InfiniteTimeSpan }) {
+        using (HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = false })
+        using (HttpClient http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan }) {
             timeout.CancelAfter(TimeSpan.FromMinutes(15));
             CancellationToken token = timeout.Token;
             try {
